@@ -305,13 +305,11 @@ namespace NationalInstruments.Skyline.AkkaUtilities
                 return;
             }
 
-            // A null termination string means nothing is printed. An empty string is still sent to
-            // the writer.
+            // A null termination string means nothing is printed. It is printed here rather than
+            // told to the writer, which stops with the shell before it could print.
             if (_terminationString != null)
             {
-                // Tell only queues the text. The writer is a child, so stopping Self right after
-                // may stop the writer before it prints.
-                _consoleWriter.Tell(_terminationString);
+                MessageBus.Console.WriteLine(_terminationString);
             }
 
             // Stopping the shell also stops its children, the writer and the reader.

@@ -27,9 +27,8 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
         private void Shutdown()
         {
             Console.WriteLine("Exiting...");
-            // CommandComplete is sent before QuitCommandIssued, so the processor stops this actor
-            // and then stops itself.
-            Sender.Tell(new ConsoleShell.CommandComplete());
+            // Only QuitCommandIssued is sent: the processor stops itself, and with it this actor,
+            // without asking for another keyboard read.
             Context.Parent.Tell(new ConsoleCommandProcessor.QuitCommandIssued());
         }
     }
