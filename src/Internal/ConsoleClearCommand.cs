@@ -37,8 +37,7 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
             if (!Environment.UserInteractive)
             {
                 TraceLogger.Error("Attempt to clear the console in a service.");
-                // Returns without sending CommandComplete, so the processor waits for its
-                // 60-second timeout before reading input again.
+                Sender.Tell(new ConsoleShell.CommandComplete());
                 return;
             }
             try

@@ -80,23 +80,21 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
 
                 if (!String.IsNullOrEmpty(attrib.Aliases))
                 {
-                    // Entries are not trimmed, so "a, b" yields the alias " b", which can never
-                    // match a token.
-                    string[] aliases = attrib.Aliases.Split(',');
+                    // Entries are trimmed, so "a, b" yields the aliases "a" and "b".
+                    string[] aliases = attrib.Aliases.Split(',').Select(a => a.Trim()).ToArray();
                     info.SetAliases(aliases);
                 }
 
-                // Dictionary.Add throws on a duplicate name, which aborts registration of the
-                // remaining types.
-                _commands.Add(attrib.Name, info);
+                // A type that reuses a registered name takes it over, and the remaining types
+                // still register.
+                _commands[attrib.Name] = info;
             }
         }
 
         private void Handle(ConsoleShell.ProcessConsoleCommand message)
         {
-            // Leading whitespace produces an empty first token, which then falls through to
-            // "Unknown Command".
-            var tokenizedCommand = Regex.Split(message.Command, @"\s+");
+            // The text is trimmed first, so leading whitespace does not produce an empty token.
+            var tokenizedCommand = Regex.Split(message.Command.Trim(), @"\s+");
 
             IActorRef commandActorRef = null;
             ConsoleShell.CommandInfo commandInfo;
@@ -126,6 +124,7 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
                     if (aliasResults.Count == 1)
                     {
                         KeyValuePair<string, ConsoleShell.CommandInfo> item = aliasResults.First();
+                        commandInfo = item.Value;
                         commandActorRef = item.Value.Factory(Context);
                     }
                     else
