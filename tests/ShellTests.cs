@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -22,6 +23,12 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Tests
             var program = Task.Run(Program.Main);
             Assert.Same(program, await Task.WhenAny(program, Task.Delay(TimeSpan.FromSeconds(20))));
             Assert.Contains(">> >> Exiting..." + Environment.NewLine + "Goodbye.", Printed);
+
+            // When the input ends, the reader stops asking for lines.
+            Console.SetIn(new StringReader(Environment.NewLine));
+            StartShell().Tell(new ConsoleShell.StartReader());
+            await Task.Delay(500);
+            Assert.Equal(4, Regex.Matches(Printed, ">> ").Count);
         }
 
         [Fact]

@@ -107,6 +107,13 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
 
             Console.Write(">> ");
             string command = Console.ReadLine();
+            if (command == null)
+            {
+                // The input has ended, so there is nothing more to read and no further
+                // ReadKeyboardCommand is queued.
+                return;
+            }
+
             if (String.IsNullOrWhiteSpace(command))
             {
                 // Command line is empty, so we just enqueue a new ReadKeyboardCommand.
