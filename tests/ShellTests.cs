@@ -27,7 +27,8 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Tests
             // When the input ends, the reader stops asking for lines.
             Console.SetIn(new StringReader(Environment.NewLine));
             StartShell().Tell(new ConsoleShell.StartReader());
-            await Task.Delay(500);
+            AwaitCondition(() => Regex.Matches(Printed, ">> ").Count >= 4);
+            await Task.Delay(300);
             Assert.Equal(4, Regex.Matches(Printed, ">> ").Count);
         }
 
