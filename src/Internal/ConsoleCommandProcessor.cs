@@ -63,10 +63,9 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
                     continue;
                 }
 
-                const BindingFlags getType = BindingFlags.Static | BindingFlags.Public;
                 // The factory must be public and static. Any other signature makes CreateDelegate
                 // with false return null, which is then stored.
-                MethodInfo factory = command.GetMethod("Factory", getType);
+                MethodInfo factory = command.GetMethod("Factory", BindingFlags.Static | BindingFlags.Public);
                 if (factory == null)
                 {
                     TraceLogger.Error("Command {0} has no Factory method", attrib.Name);
