@@ -128,8 +128,8 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
                     }
                     else
                     {
-                        List<string> aliases = aliasResults.Select(c => c.Value.Command).ToList();
-                        Console.WriteLine("Multiple commands ({0}) have the same alias '{1}'", string.Join(",", aliases), enteredCommand);
+                        List<string> commandNames = aliasResults.Select(c => c.Value.Command).ToList();
+                        Console.WriteLine("Multiple commands ({0}) have the same alias '{1}'", string.Join(",", commandNames), enteredCommand);
                         Context.Parent.Tell(new ConsoleCommandReader.ReadKeyboardCommand());
                         return;
                     }
@@ -208,8 +208,8 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
                     }
                     else
                     {
-                        var aliases = aliasResults.Select(c => c.Value.Command).ToList();
-                        Console.WriteLine("Multiple commands ({0}) have the same alias '{1}'", string.Join(",", aliases), enteredCommand);
+                        var commandNames = aliasResults.Select(c => c.Value.Command).ToList();
+                        Console.WriteLine("Multiple commands ({0}) have the same alias '{1}'", string.Join(",", commandNames), enteredCommand);
                         return;
                     }
                 }
