@@ -224,7 +224,7 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
             {
                 // When the user typed an alias, the primary name is shown in its place and the
                 // typed alias is left out.
-                if (commandInfo.Aliases.Any() == true)
+                if (commandInfo.Aliases.Any())
                 {
                     if (commandInfo.Command == enteredCommand)
                     {

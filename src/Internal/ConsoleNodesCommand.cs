@@ -41,7 +41,7 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
             {
                 var res = response.ToSvcMgrRunningServiceManagersResponse();
                 // An empty node list prints a notice rather than an empty table.
-                if (res.Nodes.Any() != true)
+                if (!res.Nodes.Any())
                 {
                     Console.WriteLine();
                     Console.WriteLine("No active nodes");
