@@ -15,7 +15,7 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
         {
             // The command takes no arguments; it prints the node and reports completion to the
             // sender.
-            Receive<ConsoleShell.CommandArgs>(m => Shutdown());
+            Receive<ConsoleShell.CommandArgs>(m => PrintCurrentNode());
         }
 
         public static IActorRef Factory(IUntypedActorContext context)
@@ -25,7 +25,7 @@ namespace NationalInstruments.Skyline.AkkaUtilities.Internal
         #endregion
 
         #region Helpers
-        private void Shutdown()
+        private void PrintCurrentNode()
         {
             MessageBus.Console.WriteLine("Current node: {0}", SkylineUtilities.ManagedServiceBase.NodeName);
             Sender.Tell(new ConsoleShell.CommandComplete());
